@@ -1,0 +1,25 @@
+/*
+ * Computes a raised-cosine impulse response: the sinc of t/T times a cosine taper set by the
+ * roll-off beta.
+ */
+using System;
+using SwissRailwayClock.Common;
+
+namespace SwissRailwayClock
+{
+  public static class Util
+  {
+    /// <summary>
+    /// Raised-cosine low pass impulse response
+    /// </summary>
+    public static double ImpulseResponse(double t, double T, double beta)
+    {
+      double tT = t / T;
+      double pi = Math.PI;
+      double hc = Math.Sin(pi * tT) / (pi * tT);
+      // With beta 0 the taper is 1, so t/T = 0.5 gives about 0.637.
+      double omega = Math.Cos(pi * beta * tT) / (1 - 4 * Math.Pow(beta * tT, 2));
+      return hc * omega; 
+    }
+  }
+}
