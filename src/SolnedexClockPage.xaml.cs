@@ -498,6 +498,8 @@ namespace SwissRailwayClock
 
         private void Window_MouseWheel(object sender, MouseWheelEventArgs e)
         {
+            // The notch bubbles from the page to its window, whose handler is this one too.
+            e.Handled = true;
             // Ctrl selects the magic-wand cursor, and the wheel then fades the clock in steps of
             // 0.05. Opacity is floored at about 0.2 so the clock can't be lost.
             if (Cursor == magicWandCur)
@@ -768,8 +770,8 @@ namespace SwissRailwayClock
                 // Shrinks the saved rect to 2% of its size around the same centre: 100 × 100
                 // becomes 2 × 2. The clock is then only reset when its centre lies off screen, not
                 // when just an edge is cut off.
-                clockRect = System.Drawing.RectangleF.Inflate(clockRect, -clockRect.Width * 0.49f, -clockRect.Height * 0.49f);
-                if (clockRect.IsEmpty || !bounds.IntersectsWith(clockRect))
+                System.Drawing.RectangleF centre = System.Drawing.RectangleF.Inflate(clockRect, -clockRect.Width * 0.49f, -clockRect.Height * 0.49f);
+                if (centre.IsEmpty || !bounds.IntersectsWith(centre))
                 {
                     // The fallback position centres the 70 × 70 control in bounds.
                     SwissRailwayClock.Properties.Settings.Default.Left = bounds.Width / 2 - 35;

@@ -30,7 +30,7 @@ namespace SwissRailwayClock.Solnedex
         }         
 
         double elapsed;
-        double minuteHandAngle = 0;
+        double minuteHandAngle = -1;
         double hourHandAngle = 0;
         double minuteFactor = 0;
         double hourFactor = 0;
@@ -48,7 +48,7 @@ namespace SwissRailwayClock.Solnedex
         long _animCounter = 0;
         public void Reset()
         {
-            minuteHandAngle = 0;
+            minuteHandAngle = -1;
             hourHandAngle = 0;
             minuteFactor = 0;
             hourFactor = 0;
@@ -88,13 +88,13 @@ namespace SwissRailwayClock.Solnedex
                 //milliseconds have a resolution in Hundred-milliseconds, there is no point in applying animation over 59s.
                 clockViewModel.SecondHandAngle = (dt.Second + dt.Millisecond / 1000.0) * MilliSecsFactor;
 
-                // A non-zero value is the exact angle left by the previous frame's overshoot, and
-                // it is applied now.
-                if (minuteHandAngle != 0)
+                // A value other than -1 is the exact angle left by the previous frame's overshoot,
+                // and it is applied now.
+                if (minuteHandAngle != -1)
                 {
                     clockViewModel.MinuteHandAngle = minuteHandAngle;
                     clockViewModel.HourHandAngle = hourHandAngle;
-                    minuteHandAngle = 0;
+                    minuteHandAngle = -1;
                     hourHandAngle = 0;
                 }
                 else

@@ -1,0 +1,39 @@
+using Microsoft.Win32;
+using SwissRailwayClock.Setting;
+using Xunit;
+
+namespace SwissRailwayClock.Tests
+{
+    public class StartupAndUtilTests
+    {
+        [Fact]
+        public void LoadAtStartupAddsAndRemovesTheRunValues()
+        {
+            string program = "\"" + typeof(LoadAtStartup).Assembly.Location + "\"";
+            LoadAtStartup.Apply(true, false);
+            Assert.Equal(program, Run(LoadAtStartup.DesktopValue));
+            Assert.Null(Run(LoadAtStartup.TrayValue));
+
+            LoadAtStartup.Apply(false, true);
+            Assert.Null(Run(LoadAtStartup.DesktopValue));
+            Assert.Equal(program + " /tray", Run(LoadAtStartup.TrayValue));
+
+            LoadAtStartup.Apply(false, false);
+            Assert.Null(Run(LoadAtStartup.TrayValue));
+        }
+
+        static object Run(string name)
+        {
+            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(LoadAtStartup.RunKey))
+            {
+                return run.GetValue(name);
+            }
+        }
+
+        [Fact]
+        public void ImpulseResponseAtHalfThePeriod()
+        {
+            Assert.Equal(2 / System.Math.PI, Util.ImpulseResponse(0.5, 1, 0), 6);
+        }
+    }
+}
