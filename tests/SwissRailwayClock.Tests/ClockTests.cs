@@ -88,6 +88,19 @@ namespace SwissRailwayClock.Tests
         }
 
         [Fact]
+        public void FramesAboveTheFrameRateAreDropped()
+        {
+            AwayFromMinuteEnd();
+            SolnedexClockViewModel clock = NewViewModel();
+            clock.FrameRate = 1;
+            clock.Renderer.OnRendering(clock);
+            clock.Renderer.OnRendering(clock);
+            clock.SecondHandAngle = -1;
+            clock.Renderer.OnRendering(clock);
+            Assert.Equal(-1, clock.SecondHandAngle);
+        }
+
+        [Fact]
         public void SecondInitializeThrowsAndKeepsTheFirstContainer()
         {
             Assert.NotNull(Composition.Container);
