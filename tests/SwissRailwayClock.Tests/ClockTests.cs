@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.Linq;
 using System.Threading;
@@ -57,7 +58,7 @@ namespace SwissRailwayClock.Tests
         {
             AwayFromMinuteEnd();
             SolnedexClockViewModel clock = NewViewModel();
-            var changed = new System.Collections.Generic.List<string>();
+            List<string> changed = new List<string>();
             clock.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
             clock.Renderer.OnRendering(clock);
             clock.TopText = "TOP";
