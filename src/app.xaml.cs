@@ -124,11 +124,6 @@ namespace SwissRailwayClock
       config.OKCancel.Visibility = okCancel ? Visibility.Visible : Visibility.Collapsed;
       config.SaveQuitCancel.Visibility = okCancel ? Visibility.Collapsed : Visibility.Visible;
       // Closing the last window, as with /c, ends the program.
-      config.Closed += delegate
-      {
-        LoadAtStartup.Apply(SwissRailwayClock.Properties.Settings.Default.LoadAtStartupDesktop,
-          SwissRailwayClock.Properties.Settings.Default.LoadAtStartupTray);
-      };
       config.Show();
     }
 

@@ -12,6 +12,15 @@ namespace SwissRailwayClock.Properties
             get { return defaultInstance; }
         }
 
+        public Settings()
+        {
+            // The load-at-startup registration follows the settings as they are saved.
+            this.SettingsSaving += delegate
+            {
+                global::SwissRailwayClock.Setting.LoadAtStartup.Apply(this.LoadAtStartupDesktop, this.LoadAtStartupTray);
+            };
+        }
+
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string TopText

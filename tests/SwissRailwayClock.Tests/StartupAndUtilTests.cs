@@ -1,3 +1,4 @@
+using System.Configuration;
 using Microsoft.Win32;
 using SwissRailwayClock.Setting;
 using Xunit;
@@ -20,6 +21,21 @@ namespace SwissRailwayClock.Tests
 
             LoadAtStartup.Apply(false, false);
             Assert.Null(Run(LoadAtStartup.TrayValue));
+        }
+
+        [Fact]
+        public void OnlySavingTheSettingsChangesTheRunValues()
+        {
+            ApplicationSettingsBase settings = (ApplicationSettingsBase)typeof(LoadAtStartup).Assembly
+                .GetType("SwissRailwayClock.Properties.Settings").GetProperty("Default").GetValue(null);
+            LoadAtStartup.Apply(false, false);
+            settings["LoadAtStartupTray"] = true;
+            Assert.Null(Run(LoadAtStartup.TrayValue));
+
+            settings.Save();
+            Assert.Equal("\"" + typeof(LoadAtStartup).Assembly.Location + "\" /tray", Run(LoadAtStartup.TrayValue));
+            settings["LoadAtStartupTray"] = false;
+            settings.Save();
         }
 
         static object Run(string name)
