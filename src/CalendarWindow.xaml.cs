@@ -138,13 +138,13 @@ namespace SwissRailwayClock {
                         // spaces of padding.
                         x = (Math.Max(16, max) - topTextSource.Trim().Length) / 2;
                         if (x > 0) {
-                            topTextSource = topTextSource.Trim().PadLeft(topTextSource.Length + x).PadRight(topTextSource.Length + 2 * x);
+                            topTextSource = topTextSource.Trim().PadLeft(topTextSource.Trim().Length + x).PadRight(topTextSource.Trim().Length + 2 * x);
                         }
                     }
                     if (!string.IsNullOrEmpty(bottomTextSource) && !string.IsNullOrEmpty(bottomTextSource.Trim())) {
                         x = (Math.Max(16, max) - bottomTextSource.Trim().Length) / 2;
                         if (x > 0) {
-                            bottomTextSource = bottomTextSource.Trim().PadLeft(bottomTextSource.Length + x).PadRight(bottomTextSource.Length + 2 * x);
+                            bottomTextSource = bottomTextSource.Trim().PadLeft(bottomTextSource.Trim().Length + x).PadRight(bottomTextSource.Trim().Length + 2 * x);
                         }
                     }
 

@@ -713,9 +713,9 @@ namespace SwissRailwayClock
                             int middle = (Math.Max(16, max) - top.Trim().Length) / 2;
                             if (middle > 0)
                             {
-                                // The padded lengths are taken from the untrimmed length, so
-                                // surrounding whitespace in the setting adds to the padding.
-                                top = top.Trim().PadLeft(top.Length + middle).PadRight(top.Length + 2 * middle);
+                                // The padded lengths are taken from the trimmed length, so
+                                // surrounding whitespace in the setting adds no padding.
+                                top = top.Trim().PadLeft(top.Trim().Length + middle).PadRight(top.Trim().Length + 2 * middle);
                             }
                         }
 
@@ -724,7 +724,7 @@ namespace SwissRailwayClock
                             int middle = (Math.Max(16, max) - bottom.Trim().Length) / 2;
                             if (middle > 0)
                             {
-                                bottom = bottom.Trim().PadLeft(bottom.Length + middle).PadRight(bottom.Length + 2 * middle);
+                                bottom = bottom.Trim().PadLeft(bottom.Trim().Length + middle).PadRight(bottom.Trim().Length + 2 * middle);
                             }
                         }
                         _clock.ClockViewModel.TopText = top.ToUpper();

@@ -46,8 +46,9 @@ namespace SwissRailwayClock
             this.TrayWin = TrayWin;
             this.ClockWin = ClockWin;
 
-            // BeforeRender runs once per WPF frame for as long as this subscription is in place.
+            // BeforeRender runs once per WPF frame until the page is unloaded with its HwndSource.
             System.Windows.Media.CompositionTarget.Rendering += new EventHandler(BeforeRender);            
+            Unloaded += delegate { System.Windows.Media.CompositionTarget.Rendering -= BeforeRender; };
         }
 
         private void BeforeRender(object sender, EventArgs e)
@@ -99,6 +100,7 @@ namespace SwissRailwayClock
             PrintWindow(handle, g.GetHdc(), 0);
             g.ReleaseHdc();
             g.Flush();
+            g.Dispose();
 
             // The bottom-right corner pixel is taken as the window's background colour.
             System.Drawing.Color ret = bitmap.GetPixel(rect.Width() - 1, rect.Height() - 1);

@@ -16,9 +16,12 @@ namespace SwissRailwayClock
     {
       double tT = t / T;
       double pi = Math.PI;
-      double hc = Math.Sin(pi * tT) / (pi * tT);
+      // At t = 0 the sinc takes its limit 1, and where the taper's denominator is zero the taper
+      // takes its limit pi/4.
+      double hc = tT == 0 ? 1 : Math.Sin(pi * tT) / (pi * tT);
       // With beta 0 the taper is 1, so t/T = 0.5 gives about 0.637.
-      double omega = Math.Cos(pi * beta * tT) / (1 - 4 * Math.Pow(beta * tT, 2));
+      double d = 1 - 4 * Math.Pow(beta * tT, 2);
+      double omega = d == 0 ? pi / 4 : Math.Cos(pi * beta * tT) / d;
       return hc * omega; 
     }
   }

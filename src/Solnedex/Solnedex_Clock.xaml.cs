@@ -1,6 +1,6 @@
 /*
  * Hosts a clock control whose view model becomes the data context, and on every WPF render frame
- * passes that view model to its own renderer so the hands are redrawn each frame.
+ * while loaded passes that view model to its own renderer so the hands are redrawn each frame.
  */
 using System;
 using System.Windows.Controls;
@@ -27,9 +27,10 @@ namespace SwissRailwayClock.Solnedex
       InitializeComponent();
       ClockViewModel = new SolnedexClockViewModel();
       DataContext = ClockViewModel;
-      // The static Rendering event holds this handler, which keeps the control alive and
-      // redrawing.
-      CompositionTarget.Rendering += BeforeRender;
+      // The static Rendering event holds this handler only while the control is loaded, so a
+      // removed control stops redrawing and can be freed.
+      Loaded += delegate { CompositionTarget.Rendering += BeforeRender; };
+      Unloaded += delegate { CompositionTarget.Rendering -= BeforeRender; };
     }
     
     void BeforeRender(object sender, EventArgs e)

@@ -47,9 +47,12 @@ namespace SwissRailwayClock.Tests
         }
 
         [Fact]
-        public void ImpulseResponseAtHalfThePeriod()
+        public void ImpulseResponseAtHalfThePeriodAndAtItsLimits()
         {
             Assert.Equal(2 / System.Math.PI, Util.ImpulseResponse(0.5, 1, 0), 6);
+            // The centre tap, and the point t = T / (2 beta) where the taper is pi/4.
+            Assert.Equal(1, Util.ImpulseResponse(0, 1, 0.5), 6);
+            Assert.Equal(0.5, Util.ImpulseResponse(0.5, 1, 1), 6);
         }
     }
 }
