@@ -38,7 +38,7 @@ namespace SwissRailwayClock {
         /// zero holds still.
         /// </summary>
         private double _dOpacity = 0;
-        private Stopwatch _stopwatch2 = new Stopwatch();
+        private Stopwatch _frameStopwatch = new Stopwatch();
         private double elapsed;
 
         private Int64 _frameCounter = 0;
@@ -157,19 +157,18 @@ namespace SwissRailwayClock {
         }
 
         private void BeforeRender(object sender, EventArgs e) {
-            // The stopwatch starts on the first rendered frame, so the rates below count from
+            // The stopwatch starts on the first rendered frame, so the rate below counts from
             // then.
-            if (_frameCounter++ == 0) { _stopwatch2.Start(); }
+            if (_frameCounter++ == 0) { _frameStopwatch.Start(); }
 
-            elapsed = _stopwatch2.Elapsed.TotalSeconds;
-            // Rates are divided by at least one second so the first frames cannot divide by zero
-            // or push the rate sky-high.
-            long fr = (long)(_frameCounter / ((elapsed < 1) ? 1 : elapsed));
-            long ar = (long)(_animCounter / ((elapsed < 1) ? 1 : elapsed));
+            elapsed = _frameStopwatch.Elapsed.TotalSeconds;
+            // The rate is divided by at least one second so the first frames cannot divide by
+            // zero or push it sky-high.
+            long fpsAnim = (long)(_animCounter / ((elapsed < 1) ? 1 : elapsed));
 
             // Animation steps are capped at about 30 per second, whatever rate the display renders
             // at.
-            if (ar > 30) {
+            if (fpsAnim > 30) {
                 return;
             }
             _animCounter++;

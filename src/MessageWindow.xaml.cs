@@ -33,7 +33,7 @@ namespace SwissRailwayClock
     /// </summary>
     private double _dOpacity = 0;
     private Stopwatch _stopwatch = new Stopwatch();
-    private Stopwatch _stopwatch2 = new Stopwatch();
+    private Stopwatch _frameStopwatch = new Stopwatch();
     private static MessageWindow _w;
     private bool loaded = false;
     public MessageWindow()
@@ -46,13 +46,12 @@ namespace SwissRailwayClock
     {
       _frameCounter++;
       if (_frameCounter == 1)
-      { _stopwatch2.Start(); }
-      elapsed = _stopwatch2.Elapsed.TotalSeconds;
-      long iFps = (long)(_frameCounter / (elapsed < 1 ? 1 : elapsed));
-      long iFps2 = (long)(_animCounter / (elapsed < 1 ? 1 : elapsed));
+      { _frameStopwatch.Start(); }
+      elapsed = _frameStopwatch.Elapsed.TotalSeconds;
+      long fpsAnim = (long)(_animCounter / (elapsed < 1 ? 1 : elapsed));
       // Skipping frames while the average since the first frame exceeds 30 steps per second keeps
       // a 0.05 fade at about 20 steps, roughly two-thirds of a second.
-      if (iFps2 > 30)
+      if (fpsAnim > 30)
       { 
           return; 
       }

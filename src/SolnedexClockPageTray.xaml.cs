@@ -29,7 +29,7 @@ namespace SwissRailwayClock
         [DllImport("user32.dll", SetLastError = true)]
         static extern bool PrintWindow(IntPtr hwnd, IntPtr hDC, uint nFlags);
 
-        Stopwatch _stopwatch2 = new Stopwatch();
+        Stopwatch _frameStopwatch = new Stopwatch();
         long _frameCounter = 0;
         long _animCounter = 0;
         double elapsed;
@@ -57,11 +57,10 @@ namespace SwissRailwayClock
 
             // The stopwatch starts on the first frame, so the elapsed time is measured from the
             // first rendered frame.
-            if (_frameCounter == 1) this._stopwatch2.Start();
-            this.elapsed = this._stopwatch2.Elapsed.TotalSeconds;
+            if (_frameCounter == 1) this._frameStopwatch.Start();
+            this.elapsed = this._frameStopwatch.Elapsed.TotalSeconds;
             // The divisor is held at 1 during the first second so the rate is not inflated; for
             // example, 10 frames after 0.5 s gives 10, not 20.
-            long fps = (long)(_frameCounter / (elapsed < 1 ? 1 : elapsed));
             long fpsAnim = (long)(_animCounter / (elapsed < 1 ? 1 : elapsed));
 
             // This throttles the page to about 20 updates per second, and skipped frames are not

@@ -72,7 +72,6 @@ namespace SwissRailwayClock.Solnedex
 
             if (_frameCounter == 1) this._stopwatch.Start();
             this.elapsed = this._stopwatch.Elapsed.TotalSeconds;
-            long fps = (long)(_frameCounter / (elapsed < 1 ? 1 : elapsed));
             long fpsAnim = (long)(_animCounter / (elapsed < 1 ? 1 : elapsed));
 
             // Frames are dropped while the average rate of animated frames is above FrameRate.
