@@ -80,20 +80,20 @@ namespace SwissRailwayClock
 
             App.RECT appBarPosition;
             App.GetWindowRect(TaskBarWin, out appBarPosition);
-            System.Drawing.RectangleF window_position = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
+            System.Drawing.RectangleF screen = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
             // A taskbar wider than 80% of the screen counts as horizontal; on a 1920x1080 screen
             // with the taskbar at top 1040, the window sits 4 units from the right edge and 4
             // above the taskbar.
-            if (appBarPosition.Width() > window_position.Width * 0.8f)
+            if (appBarPosition.Width() > screen.Width * 0.8f)
             {
-              if (appBarPosition.Top < (window_position.Top + window_position.Height * 0.5f))
+              if (appBarPosition.Top < (screen.Top + screen.Height * 0.5f))
               {
-                Left = window_position.Right - ActualWidth - 4;
+                Left = screen.Right - ActualWidth - 4;
                 Top = appBarPosition.Bottom + 4;
               }
               else
               {
-                Left = window_position.Right - ActualWidth - 4;
+                Left = screen.Right - ActualWidth - 4;
                 Top = appBarPosition.Top - ActualHeight - 4;
               }
             }
@@ -101,15 +101,15 @@ namespace SwissRailwayClock
             {
               // For a vertical taskbar, sit at the bottom of the screen on the side of it facing
               // the centre.
-              if (appBarPosition.Left < (window_position.Left + window_position.Width * 0.5f))
+              if (appBarPosition.Left < (screen.Left + screen.Width * 0.5f))
               {
                 Left = appBarPosition.Right + 4;
-                Top = window_position.Bottom - ActualHeight - 4;
+                Top = screen.Bottom - ActualHeight - 4;
               }
               else
               {
                 Left = appBarPosition.Left - ActualWidth - 4;
-                Top = window_position.Bottom - ActualHeight - 4;
+                Top = screen.Bottom - ActualHeight - 4;
               }
             }
             if (change)
