@@ -101,9 +101,8 @@ namespace SwissRailwayClock {
         }
 
         private void StartTextService() {
-            DispatcherTimer t = null;
             // This ticks every two seconds and does nothing until window_Loaded has set loaded.
-            t = new DispatcherTimer(TimeSpan.FromMilliseconds(2000), DispatcherPriority.Render,
+            DispatcherTimer t = new DispatcherTimer(TimeSpan.FromMilliseconds(2000), DispatcherPriority.Render,
             (s, e) => {
                 if (loaded) {
                     string topTextSource = Properties.Settings.Default.TopText ?? String.Empty,

@@ -362,7 +362,7 @@ namespace SwissRailwayClock
             // nextDiff lies between half and just under the full scale range, because
             // random.Next(100) gives 0 to 99. With MinScale 2 and MaxScale 4 it is between 1.0 and
             // 1.99.
-            double nextDiff = maxDiff / 2 + (random.Next(100) * maxDiff / 200) + 0;
+            double nextDiff = maxDiff / 2 + (random.Next(100) * maxDiff / 200);
             double nextScale = 0;
             // The result is clamped to the limit in the direction of travel, so the scale stays
             // within MinScale..MaxScale.

@@ -105,7 +105,6 @@ namespace SwissRailwayClock
             System.Drawing.Color ret = bitmap.GetPixel(rect.Width() - 1, rect.Height() - 1);
 
             bitmap.Dispose();
-            bitmap = null;
 
             return ret;
         }
